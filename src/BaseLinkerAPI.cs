@@ -68,6 +68,7 @@ namespace blLib
             DownloadPaths = BLSettings.Settings.DownloadPaths;
             token = BLSettings.Settings.Token;
             token2 = BLSettings.Settings.Token2;
+            storageId = BLSettings.Settings.StorageId;
         }
 
         /// <summary>
