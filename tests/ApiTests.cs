@@ -39,12 +39,14 @@ namespace blLib.Tests
         [Fact]
         public void PackagesOfJournalOrdersAreSavedWithTheirLabels()
         {
+            BaseLinkerAPI.makebgQuery("insert into blPackages (order_id, OrderDbId, package_id, Status) values (1002, 0, 7002, 0)");
             new JournalList().Proceed();
             new Packages().ProceedAll();
             string label = (string)StandIns.Scalar("select LabelPath from blPackages where order_id = 1001 and package_id = 7001 and courier_package_nr = 'DPD0001' and Status = 0");
             Assert.Equal("%PDF-1.4 label 7001", File.ReadAllText(standIns.Labels + "/BL/1001/dpd_7001.pdf"));
             Assert.EndsWith("dpd_7001.pdf", label);
-            Assert.Equal(0, Count("select count(*) from blPackages where order_id = 1002"));
+            // Order 1002 has no packages any more, so its stored package is marked deleted.
+            Assert.Equal(-1, Count("select Status from blPackages where order_id = 1002 and package_id = 7002"));
             Assert.Equal(0, Count("select count(*) from blJurnalList where log_type in (9, 10) and state = 0"));
 
             // A second pass matches the stored package instead of adding it again.
