@@ -29,7 +29,6 @@ namespace blLib
             SqlCommand cmd = new SqlCommand("select * from [dbo].[blPackages] where order_id = @order_id", BaseLinkerAPI.conn);
             cmd.Parameters.Add(new SqlParameter("@order_id", SqlDbType.Int) { Value = OrderId });
             Packages.Fill(cmd);
-            Packages.AcceptChanges();
         }
 
         /// <summary>
