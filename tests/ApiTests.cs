@@ -15,11 +15,6 @@ namespace blLib.Tests
             this.standIns = standIns;
         }
 
-        private static int Count(string query)
-        {
-            return Convert.ToInt32(StandIns.Scalar(query));
-        }
-
         private static OrderRow GetOrder(int orderId, int instance)
         {
             Orders orders = new Orders();
@@ -32,8 +27,8 @@ namespace blLib.Tests
         {
             new JournalList().Proceed();
             new JournalList().Proceed();
-            Assert.Equal(3, Count("select count(*) from blJurnalList where log_id in (137213601, 137213602, 137213603) and state in (0, 1)"));
-            Assert.Equal(0, Count("select count(*) from blLogs where Category = 'AddLogRow'"));
+            Assert.Equal(3, StandIns.Count("select count(*) from blJurnalList where log_id in (137213601, 137213602, 137213603) and state in (0, 1)"));
+            Assert.Equal(0, StandIns.Count("select count(*) from blLogs where Category = 'AddLogRow'"));
         }
 
         [Fact]
@@ -46,12 +41,12 @@ namespace blLib.Tests
             Assert.Equal("%PDF-1.4 label 7001", File.ReadAllText(standIns.Labels + "/BL/1001/dpd_7001.pdf"));
             Assert.EndsWith("dpd_7001.pdf", label);
             // Order 1002 has no packages any more, so its stored package is marked deleted.
-            Assert.Equal(-1, Count("select Status from blPackages where order_id = 1002 and package_id = 7002"));
-            Assert.Equal(0, Count("select count(*) from blJurnalList where log_type in (9, 10) and state = 0"));
+            Assert.Equal(-1, StandIns.Count("select Status from blPackages where order_id = 1002 and package_id = 7002"));
+            Assert.Equal(0, StandIns.Count("select count(*) from blJurnalList where log_type in (9, 10) and state = 0"));
 
             // A second pass matches the stored package instead of adding it again.
             new Packages().UpdateOrderLabels(1001, 0);
-            Assert.Equal(1, Count("select count(*) from blPackages where package_id = 7001"));
+            Assert.Equal(1, StandIns.Count("select count(*) from blPackages where package_id = 7001"));
         }
 
         [Fact]
@@ -116,8 +111,8 @@ namespace blLib.Tests
             OrderRow order = orders.OrdersList[0];
             order.SyncId = BaseLinkerAPI.StartSync("orders");
             orders.SaveOrderDb(order);
-            Assert.Equal(1, Count("select count(*) from blOrders where order_id = 1002 and SyncId = " + order.SyncId + " and confirmed = 1 and delivery_city = 'Warszawa' and payment_done = 30.5"));
-            Assert.Equal(1, Count("select count(*) from blOrdersProducts p join blOrders o on o.Id = p.OrderId where o.order_id = 1002 and p.name = 'Cup' and p.quantity = 2 and p.tax_rate = '23'"));
+            Assert.Equal(1, StandIns.Count("select count(*) from blOrders where order_id = 1002 and SyncId = " + order.SyncId + " and confirmed = 1 and delivery_city = 'Warszawa' and payment_done = 30.5"));
+            Assert.Equal(1, StandIns.Count("select count(*) from blOrdersProducts p join blOrders o on o.Id = p.OrderId where o.order_id = 1002 and p.name = 'Cup' and p.quantity = 2 and p.tax_rate = '23'"));
         }
 
         [Fact]
@@ -206,8 +201,8 @@ namespace blLib.Tests
             invoices.InvoiceList.ForEach(invoices.SaveInvoiceDb);
             invoices.SaveInvoiceDb(invoices.InvoiceList[0]);
             Assert.Equal(new[] { 502, 88, 0 }, new[] { invoices.getLastInvoiceId(1), invoices.getErpIdForInvoiceId(501), invoices.getErpIdForInvoiceId(502) });
-            Assert.Equal(1, Count("select count(*) from blInvoices where invoice_id = 501 and items like '%\"tax_rate\":23%'"));
-            Assert.Equal(1, Count("select count(*) from blLogs where Category = 'SaveInvoiceDb'"));
+            Assert.Equal(1, StandIns.Count("select count(*) from blInvoices where invoice_id = 501 and items like '%\"tax_rate\":23%'"));
+            Assert.Equal(1, StandIns.Count("select count(*) from blLogs where Category = 'SaveInvoiceDb'"));
         }
     }
 }

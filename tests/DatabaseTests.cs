@@ -34,7 +34,7 @@ namespace blLib.Tests
             Assert.Equal("", BaseLinkerAPI.LastException);
             BaseLinkerAPI.makebgQuery("update [dbo].[noSuchTable] set x = 1");
             Assert.Contains("noSuchTable", BaseLinkerAPI.LastException);
-            Assert.Equal(1, Convert.ToInt32(StandIns.Scalar("select count(*) from blLogs where Category = 'MakebgQuery' and Description like '%noSuchTable%'")));
+            Assert.Equal(1, StandIns.Count("select count(*) from blLogs where Category = 'MakebgQuery' and Description like '%noSuchTable%'"));
         }
 
         [Fact]
@@ -52,7 +52,7 @@ namespace blLib.Tests
         public void AddLogWritesARow()
         {
             BaseLinkerAPI.AddLog("Test", "log text");
-            Assert.Equal(1, Convert.ToInt32(StandIns.Scalar("select count(*) from blLogs where Category = 'Test' and Description = 'log text' and TS is not null")));
+            Assert.Equal(1, StandIns.Count("select count(*) from blLogs where Category = 'Test' and Description = 'log text' and TS is not null"));
         }
     }
 }

@@ -35,6 +35,11 @@ namespace blLib.Tests
                 return new SqlCommand(query, conn).ExecuteScalar();
         }
 
+        public static int Count(string query)
+        {
+            return Convert.ToInt32(Scalar(query));
+        }
+
         private static Process Start(string name, string arguments)
         {
             string dll = Root + "/stubs/" + name + "/bin/Debug/net10.0/" + name + ".dll";
