@@ -395,14 +395,14 @@ namespace blLib
             SqlParameter pdate_add = new SqlParameter("@date_add", SqlDbType.Int); pdate_add.Value = row.date_add; sqlComInsert.Parameters.Add(pdate_add);
             SqlParameter pdate_confirmed = new SqlParameter("@date_confirmed", SqlDbType.Int); pdate_confirmed.Value = row.date_confirmed; sqlComInsert.Parameters.Add(pdate_confirmed);
             SqlParameter pdate_in_status = new SqlParameter("@date_in_status", SqlDbType.Int); pdate_in_status.Value = row.date_in_status; sqlComInsert.Parameters.Add(pdate_in_status);
-            // confirmed, payment_method_cod and want_invoice arrive as text; only a
-            // case-insensitive "true" gives 1, every other value gives 0, and a null value throws
-            // before the insert.
+            // confirmed arrives as JSON true/false, read as text: only a case-insensitive "true"
+            // gives 1, and a null value throws before the insert. payment_method_cod and
+            // want_invoice arrive as "1"/"0": only "1" gives 1.
             SqlParameter pconfirmed = new SqlParameter("@confirmed", SqlDbType.Bit); pconfirmed.Value = row.confirmed.ToLower() == "true"; sqlComInsert.Parameters.Add(pconfirmed);
             SqlParameter puser_login = new SqlParameter("@user_login", row.user_login); sqlComInsert.Parameters.Add(puser_login);
             SqlParameter pcurrency = new SqlParameter("@currency", row.currency); sqlComInsert.Parameters.Add(pcurrency);
             SqlParameter ppayment_method = new SqlParameter("@payment_method", row.payment_method); sqlComInsert.Parameters.Add(ppayment_method);
-            SqlParameter ppayment_method_cod = new SqlParameter("@payment_method_cod", SqlDbType.Bit); ppayment_method_cod.Value = row.payment_method_cod.ToLower() == "true"; sqlComInsert.Parameters.Add(ppayment_method_cod);
+            SqlParameter ppayment_method_cod = new SqlParameter("@payment_method_cod", SqlDbType.Bit); ppayment_method_cod.Value = row.payment_method_cod == "1"; sqlComInsert.Parameters.Add(ppayment_method_cod);
             SqlParameter ppayment_done = new SqlParameter("@payment_done", SqlDbType.Float); ppayment_done.Value = row.payment_done; sqlComInsert.Parameters.Add(ppayment_done);
             SqlParameter puser_comments = new SqlParameter("@user_comments", row.user_comments); sqlComInsert.Parameters.Add(puser_comments);
             SqlParameter padmin_comments = new SqlParameter("@admin_comments", row.admin_comments); sqlComInsert.Parameters.Add(padmin_comments);
@@ -432,7 +432,7 @@ namespace blLib
             SqlParameter pinvoice_city = new SqlParameter("@invoice_city", row.invoice_city); sqlComInsert.Parameters.Add(pinvoice_city);
             SqlParameter pinvoice_country = new SqlParameter("@invoice_country", row.invoice_country); sqlComInsert.Parameters.Add(pinvoice_country);
             SqlParameter pinvoice_country_code = new SqlParameter("@invoice_country_code", row.invoice_country_code); sqlComInsert.Parameters.Add(pinvoice_country_code);
-            SqlParameter pwant_invoice = new SqlParameter("@want_invoice", SqlDbType.Bit); pwant_invoice.Value = row.want_invoice.ToLower() == "true"; sqlComInsert.Parameters.Add(pwant_invoice);
+            SqlParameter pwant_invoice = new SqlParameter("@want_invoice", SqlDbType.Bit); pwant_invoice.Value = row.want_invoice == "1"; sqlComInsert.Parameters.Add(pwant_invoice);
             SqlParameter pextra_field_1 = new SqlParameter("@extra_field_1", row.extra_field_1); sqlComInsert.Parameters.Add(pextra_field_1);
             SqlParameter pextra_field_2 = new SqlParameter("@extra_field_2", row.extra_field_2); sqlComInsert.Parameters.Add(pextra_field_2);
             SqlParameter porder_page = new SqlParameter("@order_page", row.order_page); sqlComInsert.Parameters.Add(porder_page);

@@ -111,7 +111,7 @@ namespace blLib.Tests
             OrderRow order = orders.OrdersList[0];
             order.SyncId = BaseLinkerAPI.StartSync("orders");
             orders.SaveOrderDb(order);
-            Assert.Equal(1, StandIns.Count("select count(*) from blOrders where order_id = 1002 and SyncId = " + order.SyncId + " and confirmed = 1 and delivery_city = 'Warszawa' and payment_done = 30.5"));
+            Assert.Equal(1, StandIns.Count("select count(*) from blOrders where order_id = 1002 and SyncId = " + order.SyncId + " and confirmed = 1 and want_invoice = 1 and payment_method_cod = 1 and delivery_city = 'Warszawa' and payment_done = 30.5"));
             Assert.Equal(1, StandIns.Count("select count(*) from blOrdersProducts p join blOrders o on o.Id = p.OrderId where o.order_id = 1002 and p.name = 'Cup' and p.quantity = 2 and p.tax_rate = '23'"));
         }
 
