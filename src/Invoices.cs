@@ -93,9 +93,8 @@ namespace blLib
             if (clearList || InvoiceList == null) InvoiceList = new List<InvoiceRow>();
 
             // Repeats the call until a page returns fewer than 100 invoices, the service reports
-            // anything but SUCCESS, or more than 10500 rows have been gathered. The same
-            // parameters are sent on every pass, because last_id is never moved forward inside the
-            // loop.
+            // anything but SUCCESS, or more than 10500 rows have been gathered. After each page
+            // last_id moves past its last invoice, since id_from includes the id it names.
             while (true)
             {
                 InvoiceParms InvP = new InvoiceParms();
@@ -136,6 +135,7 @@ namespace blLib
                 if (response.Data.status == "SUCCESS" && response.Data.invoices != null && response.Data.invoices.Count > 0)
                 {
                     InvoiceList.AddRange(response.Data.invoices);
+                    last_id = response.Data.invoices.Last().invoice_id + 1;
                 }
                 else
                 {

@@ -269,13 +269,16 @@ namespace blLib
                 if (Resp.Data.status == "SUCCESS" && Resp.Data.orders != null && Resp.Data.orders.Count > 0)
                 {
                     OrdersList.AddRange(Resp.Data.orders);
+                    // The next page starts after the last confirmation time of this one; the API
+                    // returns orders oldest first.
+                    if (orderId == 0)
+                        last_confirmed = Resp.Data.orders.Last().date_confirmed;
                 }
                 else
                     break;
                 // Stops paging when a page comes back with fewer than 100 orders, taken as the
                 // last page, or once more than 500 orders have been collected, so one call can
-                // return somewhat over 500. The date filter is the same on every pass, so paging
-                // depends on the service's own page handling.
+                // return somewhat over 500.
                 if (Resp.Data.orders.Count < 100 || OrdersList.Count > 500)
                     break;
 

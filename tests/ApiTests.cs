@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -113,6 +114,36 @@ namespace blLib.Tests
             orders.SaveOrderDb(order);
             Assert.Equal(1, StandIns.Count("select count(*) from blOrders where order_id = 1002 and SyncId = " + order.SyncId + " and confirmed = 1 and want_invoice = 1 and payment_method_cod = 1 and delivery_city = 'Warszawa' and payment_done = 30.5"));
             Assert.Equal(1, StandIns.Count("select count(*) from blOrdersProducts p join blOrders o on o.Id = p.OrderId where o.order_id = 1002 and p.name = 'Cup' and p.quantity = 2 and p.tax_rate = '23'"));
+        }
+
+        [Fact]
+        public void OrdersAndInvoicesArePagedPastOneHundred()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "blLib-paging-" + Guid.NewGuid().ToString("N") + ".json");
+            File.WriteAllText(file, "{\"accounts\": [{\"token\": \"token-paging\", \"orders\": ["
+                + string.Join(",", Enumerable.Range(1, 250).Select(i => "{\"order_id\": " + i + ", \"date_confirmed\": " + i + ", \"confirmed\": true}"))
+                + "], \"invoices\": [" + string.Join(",", Enumerable.Range(1, 230).Select(i => "{\"invoice_id\": " + i + "}")) + "]}]}");
+            int port = StandIns.FreePort();
+            Process api = StandIns.Start("BaseLinker", port + " " + file);
+            string server = BaseLinkerAPI.server, token = BaseLinkerAPI.token;
+            BaseLinkerAPI.server = "http://127.0.0.1:" + port + "/connector.php";
+            BaseLinkerAPI.token = "token-paging";
+            try
+            {
+                Orders orders = new Orders();
+                orders.getOrders(0, 0, 0, true, 1);
+                Invoices invoices = new Invoices();
+                invoices.getInvoices(1, 0, 0, 0, true, 1);
+                Assert.Equal(Enumerable.Range(1, 250), orders.OrdersList.Select(o => o.order_id));
+                Assert.Equal(Enumerable.Range(1, 230), invoices.InvoiceList.Select(i => i.invoice_id));
+            }
+            finally
+            {
+                BaseLinkerAPI.server = server;
+                BaseLinkerAPI.token = token;
+                api.Kill();
+                File.Delete(file);
+            }
         }
 
         [Fact]

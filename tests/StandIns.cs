@@ -40,7 +40,7 @@ namespace blLib.Tests
             return Convert.ToInt32(Scalar(query));
         }
 
-        private static Process Start(string name, string arguments)
+        internal static Process Start(string name, string arguments)
         {
             string dll = Root + "/stubs/" + name + "/bin/Debug/net10.0/" + name + ".dll";
             Process process = Process.Start(new ProcessStartInfo("dotnet", dll + " " + arguments) { UseShellExecute = false, RedirectStandardOutput = true });
@@ -49,7 +49,7 @@ namespace blLib.Tests
             return process;
         }
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
