@@ -10,6 +10,7 @@ namespace blLib
   public class ProductsList
   {
     public List<Product> Products { get; set; }
+    public List<Warehouse> Warehouses { get; set; }
     private dsProducts dsProducts = new dsProducts();
 
     public void getProducts(string storageId)
@@ -50,6 +51,7 @@ namespace blLib
     public void getInventories()
     {
       string methodName = "getInventories";
+      Warehouses = new List<Warehouse>();
       var client = new RestClient(BaseLinkerAPI.server);
       var request = new RestRequest();
       request.AddParameter("token", BaseLinkerAPI.token);
@@ -58,6 +60,7 @@ namespace blLib
       var response = client.Post<GetgetInventoriesResp>(request);
       if (response.Data.status == "SUCCESS" && response.Data.warehouses != null && response.Data.warehouses.Count > 0)
       {
+        Warehouses.AddRange(response.Data.warehouses);
       }
 
     }

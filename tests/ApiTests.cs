@@ -100,7 +100,9 @@ namespace blLib.Tests
         [Fact]
         public void InventoriesCallReadsTheReply()
         {
-            new ProductsList().getInventories();
+            ProductsList products = new ProductsList();
+            products.getInventories();
+            Assert.Equal(new[] { "1 Default" }, products.Warehouses.Select(w => w.inventory_id + " " + w.name));
         }
 
         [Fact]
