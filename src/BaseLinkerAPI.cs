@@ -119,7 +119,7 @@ namespace blLib
         {
             bool connected = false;
             if (conn != null)
-                if (conn.State != ConnectionState.Open)
+                if (conn.State != ConnectionState.Closed)
                     conn.Close();
             conn = PolaczRemoteSqlDb(Server, database, user, password);
             if (conn != null)

@@ -1,4 +1,6 @@
 using System;
+using System.Data;
+using System.Data.SqlClient;
 using Xunit;
 
 namespace blLib.Tests
@@ -13,7 +15,10 @@ namespace blLib.Tests
         [Fact]
         public void InitConnectsAndAWrongPasswordFails()
         {
+            SqlConnection first = BaseLinkerAPI.conn;
             Assert.True(BaseLinkerAPI.Init(false));
+            // The connection it replaces is closed, not left open.
+            Assert.Equal(ConnectionState.Closed, first.State);
             BaseLinkerAPI.SqlPassword = "wrong";
             try
             {
