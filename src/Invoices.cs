@@ -469,8 +469,8 @@ namespace blLib
 
                 // The share of netto left after discount. For example, netto 200 with discount 50
                 // gives (200-50)/200 = 0.75. A rate that has only discount or zero lines has netto
-                // 0, and this division throws DivideByZeroException.
-                it.ratio = (it.netto - it.nettoDiscount) / it.netto;
+                // 0 and nothing to scale, so its ratio is 1.
+                it.ratio = it.netto == 0 ? 1 : (it.netto - it.nettoDiscount) / it.netto;
             }
             return retvalue;
         }

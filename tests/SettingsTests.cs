@@ -50,13 +50,16 @@ namespace blLib.Tests
                     new InvoiceItem { tax_rate = 23, price_brutto = 246, price_netto = 200 },
                     new InvoiceItem { tax_rate = 23, price_brutto = -123, price_netto = -75 },
                     new InvoiceItem { tax_rate = 8, price_brutto = 0, price_netto = 0 },
+                    new InvoiceItem { tax_rate = 5, price_brutto = -21, price_netto = -20 },
                 }
             };
             List<InvoiceTaxItem> taxes = row.getTaxItems();
-            Assert.Equal(new decimal[] { 23, 8 }, taxes.ConvertAll(t => t.tax_rate));
+            Assert.Equal(new decimal[] { 23, 8, 5 }, taxes.ConvertAll(t => t.tax_rate));
             InvoiceTaxItem t23 = taxes[0];
             Assert.Equal(new decimal[] { 369, 300, 123, 75, 75, 123, 0.75m }, new[] { t23.brutto, t23.netto, t23.bruuttoDiscount, t23.nettoDiscount, t23.DiscountNettoToUse, t23.DiscountBruttoToUse, t23.ratio });
             Assert.Equal(new decimal[] { 108, 100, 0, 1 }, new[] { taxes[1].brutto, taxes[1].netto, taxes[1].nettoDiscount, taxes[1].ratio });
+            // A rate with only a discount line has no netto to scale: its ratio stays 1.
+            Assert.Equal(new decimal[] { 0, 20, 1 }, new[] { taxes[2].netto, taxes[2].nettoDiscount, taxes[2].ratio });
         }
     }
 }
