@@ -341,11 +341,9 @@ namespace blLib
                     }
                     else
                         break;
-                    // statuses is non-null here because an empty or null list already left the
-                    // loop above. A page of fewer than 100 statuses ends the loop; the request has
-                    // no page parameter, so a full page of 100 would be asked for again.
-                    if (Resp.Data.statuses.Count < 100)
-                        break;
+                    // The API returns every status in one reply and the request has no page
+                    // parameter, so one call is enough.
+                    break;
                 }
                 else
                     break;

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace blLib.Tests
@@ -119,12 +120,13 @@ namespace blLib.Tests
         }
 
         [Fact]
-        public void OrdersAndInvoicesArePagedPastOneHundred()
+        public void OrdersInvoicesAndStatusesGoPastOneHundred()
         {
             string file = Path.Combine(Path.GetTempPath(), "blLib-paging-" + Guid.NewGuid().ToString("N") + ".json");
             File.WriteAllText(file, "{\"accounts\": [{\"token\": \"token-paging\", \"orders\": ["
                 + string.Join(",", Enumerable.Range(1, 250).Select(i => "{\"order_id\": " + i + ", \"date_confirmed\": " + i + ", \"confirmed\": true}"))
-                + "], \"invoices\": [" + string.Join(",", Enumerable.Range(1, 230).Select(i => "{\"invoice_id\": " + i + "}")) + "]}]}");
+                + "], \"invoices\": [" + string.Join(",", Enumerable.Range(1, 230).Select(i => "{\"invoice_id\": " + i + "}"))
+                + "], \"statuses\": [" + string.Join(",", Enumerable.Range(1, 100).Select(i => "{\"id\": " + i + "}")) + "]}]}");
             int port = StandIns.FreePort();
             Process api = StandIns.Start("BaseLinker", port + " " + file);
             string server = BaseLinkerAPI.server, token = BaseLinkerAPI.token;
@@ -138,6 +140,9 @@ namespace blLib.Tests
                 invoices.getInvoices(1, 0, 0, 0, true, 1);
                 Assert.Equal(Enumerable.Range(1, 250), orders.OrdersList.Select(o => o.order_id));
                 Assert.Equal(Enumerable.Range(1, 230), invoices.InvoiceList.Select(i => i.invoice_id));
+                // Statuses come in one reply, however many there are.
+                Assert.True(Task.Run(() => orders.getOrderStatusList(1)).Wait(10000), "getOrderStatusList did not return");
+                Assert.Equal(Enumerable.Range(1, 100), orders.OrderStatusList.Select(s => s.id));
             }
             finally
             {
