@@ -130,9 +130,8 @@ namespace blLib
                 request.AddParameter("method", method);
                 request.AddParameter("parameters", parms);
                 IRestResponse<InvoicesData> response = client.Post<InvoicesData>(request);
-                // Reading response.Data.status assumes the body deserialized. A failed request
-                // that leaves Data null throws here rather than ending the loop.
-                if (response.Data.status == "SUCCESS" && response.Data.invoices != null && response.Data.invoices.Count > 0)
+                // A failed request that leaves Data null ends the loop like any other failure.
+                if (response.Data != null && response.Data.status == "SUCCESS" && response.Data.invoices != null && response.Data.invoices.Count > 0)
                 {
                     InvoiceList.AddRange(response.Data.invoices);
                     last_id = response.Data.invoices.Last().invoice_id + 1;

@@ -264,9 +264,9 @@ namespace blLib
 
 
                 IRestResponse<OrdersData> Resp = client.Post<OrdersData>(req);
-                // A reply without SUCCESS, or with no orders, ends paging; Resp.Data being null
-                // would throw here, since it is not caught in this method.
-                if (Resp.Data.status == "SUCCESS" && Resp.Data.orders != null && Resp.Data.orders.Count > 0)
+                // A reply without SUCCESS, with no orders, or unreadable (Resp.Data null) ends
+                // paging.
+                if (Resp.Data != null && Resp.Data.status == "SUCCESS" && Resp.Data.orders != null && Resp.Data.orders.Count > 0)
                 {
                     OrdersList.AddRange(Resp.Data.orders);
                     // The next page starts after the last confirmation time of this one; the API

@@ -35,8 +35,7 @@ namespace blLib
         request.AddParameter("method", methodName);
         request.AddParameter("parameters", jsonParms);
         var response = client.Post<ProductListData>(request);
-        // A null response.Data here would throw, unlike the null check in JournalList.getEvents.
-        if (response.Data.status == "SUCCESS" && response.Data.products != null && response.Data.products.Count > 0)
+        if (response.Data != null && response.Data.status == "SUCCESS" && response.Data.products != null && response.Data.products.Count > 0)
         {
           Products.AddRange(response.Data.products);
         }
@@ -58,7 +57,7 @@ namespace blLib
       request.AddParameter("method", methodName);
       request.AddParameter("parameters", "{}");
       var response = client.Post<GetgetInventoriesResp>(request);
-      if (response.Data.status == "SUCCESS" && response.Data.warehouses != null && response.Data.warehouses.Count > 0)
+      if (response.Data != null && response.Data.status == "SUCCESS" && response.Data.warehouses != null && response.Data.warehouses.Count > 0)
       {
         Warehouses.AddRange(response.Data.warehouses);
       }
@@ -206,7 +205,7 @@ namespace blLib
         request.AddParameter("parameters", jsonParmsERP);
         var response = client.Post<ProductInventoryStockRes>(request);
 
-        if (response.Data.status == "SUCCESS")
+        if (response.Data != null && response.Data.status == "SUCCESS")
         {
           BaseLinkerAPI.WriteToFile(@"Upddate Stock Counter: " + response.Data.counter);
         }

@@ -76,15 +76,20 @@ namespace blLib.Tests
             ProductsList products = new ProductsList();
             products.prepareProductTable();
             BaseLinkerAPI.makebgQuery("update blProducts set Stock = 0");
-            string token = BaseLinkerAPI.token;
+            string token = BaseLinkerAPI.token, server = BaseLinkerAPI.server;
             BaseLinkerAPI.token = "bad";
             try
             {
+                Assert.Equal(-1, products.UpdateStock(false, "bl_1", ""));
+                // No reply at all fails the push the same way.
+                BaseLinkerAPI.token = token;
+                BaseLinkerAPI.server = "http://127.0.0.1:" + StandIns.FreePort() + "/connector.php";
                 Assert.Equal(-1, products.UpdateStock(false, "bl_1", ""));
             }
             finally
             {
                 BaseLinkerAPI.token = token;
+                BaseLinkerAPI.server = server;
             }
             Assert.Equal("0 0", StandIns.Scalar("select group_concat(Stock, ' ') from (select Stock from blProducts order by ProductId)"));
         }
