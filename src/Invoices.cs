@@ -220,8 +220,7 @@ namespace blLib
             saveInvoice.Parameters.Add(p2);
 
             // Parameters built from a value without an explicit type get their type inferred. A
-            // null string reference leaves the parameter without a value, and SqlClient rejects
-            // that at execution rather than sending NULL.
+            // null string is sent as NULL: see the loop after the last parameter.
             SqlParameter p3 = new SqlParameter("@type", row.type);
             saveInvoice.Parameters.Add(p3);
 
@@ -347,6 +346,10 @@ namespace blLib
             SqlParameter p37 = new SqlParameter("@SyncId", System.Data.SqlDbType.Int);
             p37.Value = row.SyncId;
             saveInvoice.Parameters.Add(p37);
+
+            // A parameter left without a value is not sent at all, so a null field goes as NULL.
+            foreach (SqlParameter p in saveInvoice.Parameters)
+                if (p.Value == null) p.Value = DBNull.Value;
 
 
             int ret = 0;

@@ -442,6 +442,9 @@ namespace blLib
             SqlParameter pErpId = new SqlParameter("@ErpId", SqlDbType.Int); pErpId.Value = row.ErpId; sqlComInsert.Parameters.Add(pErpId);
             SqlParameter pSyncId = new SqlParameter("@SyncId", SqlDbType.Int); pSyncId.Value = row.SyncId; sqlComInsert.Parameters.Add(pSyncId);
             #endregion
+            // A parameter left without a value is not sent at all, so a null field goes as NULL.
+            foreach (SqlParameter p in sqlComInsert.Parameters)
+                if (p.Value == null) p.Value = DBNull.Value;
             int orderId = 0;
             try
             {
@@ -501,6 +504,8 @@ namespace blLib
             SqlParameter pErpIdent = new SqlParameter("@ErpIdent", SqlDbType.Int); pErpIdent.Value = prow.ErpIdent; sqlComInsert.Parameters.Add(pErpIdent);
             SqlParameter pOrderId = new SqlParameter("@OrderId", SqlDbType.Int); pOrderId.Value = orderId; sqlComInsert.Parameters.Add(pOrderId);
             #endregion
+            foreach (SqlParameter p in sqlComInsert.Parameters)
+                if (p.Value == null) p.Value = DBNull.Value;
             int Id = 0;
             try
             {

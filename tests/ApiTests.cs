@@ -119,6 +119,8 @@ namespace blLib.Tests
             Assert.Equal(new[] { 1002 }, orders.OrdersList.Select(o => o.order_id));
             OrderRow order = orders.OrdersList[0];
             order.SyncId = BaseLinkerAPI.StartSync("orders");
+            order.user_comments = null;
+            order.products[0].weight = null;
             orders.SaveOrderDb(order);
             Assert.Equal(1, StandIns.Count("select count(*) from blOrders where order_id = 1002 and SyncId = " + order.SyncId + " and confirmed = 1 and want_invoice = 1 and payment_method_cod = 1 and delivery_city = 'Warszawa' and payment_done = 30.5"));
             Assert.Equal(1, StandIns.Count("select count(*) from blOrdersProducts p join blOrders o on o.Id = p.OrderId where o.order_id = 1002 and p.name = 'Cup' and p.quantity = 2 and p.tax_rate = '23'"));
@@ -241,6 +243,7 @@ namespace blLib.Tests
             invoices.getInvoices(invoices.getLastInvoiceId(1), 0, 0, 0, true, 1);
             Assert.Equal(new[] { 501, 502 }, invoices.InvoiceList.Select(i => i.invoice_id));
             invoices.InvoiceList[0].ErpId = 88;
+            invoices.InvoiceList[1].postfix = null;
             invoices.InvoiceList.ForEach(invoices.SaveInvoiceDb);
             invoices.SaveInvoiceDb(invoices.InvoiceList[0]);
             Assert.Equal(new[] { 502, 88, 0 }, new[] { invoices.getLastInvoiceId(1), invoices.getErpIdForInvoiceId(501), invoices.getErpIdForInvoiceId(502) });
