@@ -449,14 +449,16 @@ namespace blLib
             try
             {
                 object res = sqlComInsert.ExecuteScalar();
-                // If the insert failed, orderId stays 0 and the product lines below are still
-                // saved, under OrderId 0.
+                // If the insert failed, orderId stays 0 and the product lines below are not
+                // saved.
                 int.TryParse(res.ToString(), out orderId);
             }
             catch (Exception ex)
             {
                 BaseLinkerAPI.AddLog("SaveOrderDb", ex.ToString());
             }
+            if (orderId == 0)
+                return;
 
             // Each product line is saved in its own statement with no transaction, so a failure in
             // one line leaves the order and other lines in place.
