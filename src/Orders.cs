@@ -78,8 +78,8 @@ namespace blLib
 
                 IRestResponse<OrderStatusData> Resp = client.Post<OrderStatusData>(req);
                 // Any failure, including a null Resp.Data from an unreadable reply, ends in the
-                // catch and returns false; callers only learn success or failure, never the
-                // reason.
+                // catch, which logs it, and returns false; callers only learn success or failure,
+                // never the reason.
                 if (Resp.Data.status == "SUCCESS")
                     return true;
 
@@ -87,7 +87,7 @@ namespace blLib
             }
             catch (Exception e)
             {
-
+                BaseLinkerAPI.AddLog("updateOrderState", e.ToString());
             }
             return false;
 
@@ -205,7 +205,7 @@ namespace blLib
             }
             catch (Exception e)
             {
-
+                BaseLinkerAPI.AddLog("updateProductLineName", e.ToString());
             }
             return false;
 
