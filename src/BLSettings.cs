@@ -76,7 +76,7 @@ namespace blLib
         {
             try
             {
-                Settings = DeserializeToObject<BLSettings>(AppDomain.CurrentDomain.BaseDirectory + "\\BLsett.xml"); ;
+                Settings = DeserializeToObject<BLSettings>(AppDomain.CurrentDomain.BaseDirectory + "\\BLsett.xml");
             } catch(Exception ex )
             {
                 BaseLinkerAPI.WriteToFile("BLSettings Load: " + ex);
@@ -104,10 +104,9 @@ namespace blLib
                 using (var writer = new StreamWriter(xmlFilePath))
                 {
                     ser.Serialize(writer, anyobject);
-                    writer.Close();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
 

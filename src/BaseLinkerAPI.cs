@@ -130,8 +130,7 @@ namespace blLib
 
         public static SqlConnection PolaczRemoteSqlDb(string Server, string database, string user, string password)
         {
-            string connectionString = "";
-            connectionString = "Data Source=" + Server + ";Initial Catalog=" + database + ";User Id = " + user + "; Password = " + password;
+            string connectionString = "Data Source=" + Server + ";Initial Catalog=" + database + ";User Id = " + user + "; Password = " + password;
             SqlConnection connection = null;
             try
             {
@@ -166,7 +165,7 @@ namespace blLib
                     object result = cmd.ExecuteScalar();
                     int.TryParse(result.ToString(), out SyncId);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     SyncId = -3;
                 }
@@ -187,9 +186,9 @@ namespace blLib
             SqlCommand cmd = new SqlCommand(query, conn);
             try
             {
-                object result = cmd.ExecuteScalar();
+                cmd.ExecuteScalar();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
@@ -211,9 +210,9 @@ namespace blLib
                 cmd.Parameters.Add(paramText);
                 try
                 {
-                    object result = cmd.ExecuteScalar();
+                    cmd.ExecuteScalar();
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                 }
             }

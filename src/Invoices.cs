@@ -55,8 +55,7 @@ namespace blLib
             try
             {
                 Object returnValue = searchInvoice.ExecuteScalar();
-                int pret = int.Parse(returnValue.ToString());
-                if (pret != 0) retvalue = pret;
+                retvalue = int.Parse(returnValue.ToString());
             }
             catch (Exception) { }
             return retvalue;
@@ -78,8 +77,7 @@ namespace blLib
             try
             {
                 Object returnValue = searchInvoice.ExecuteScalar();
-                int pret = int.Parse(returnValue.ToString());
-                if (pret != 0) retvalue = pret;
+                retvalue = int.Parse(returnValue.ToString());
             }
             catch (Exception) { }
             return retvalue;

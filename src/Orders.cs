@@ -508,11 +508,10 @@ namespace blLib
             #endregion
             foreach (SqlParameter p in sqlComInsert.Parameters)
                 if (p.Value == null) p.Value = DBNull.Value;
-            int Id = 0;
             try
             {
                 // ExecuteScalar is used for a plain insert; the result is not read.
-                object res = sqlComInsert.ExecuteScalar();
+                sqlComInsert.ExecuteScalar();
             }
             catch (Exception ex)
             {

@@ -100,7 +100,7 @@ namespace blLib
 
     public void prepareProductTable()
     {
-      if (BaseLinkerAPI.DbConnect() == true)
+      if (BaseLinkerAPI.DbConnect())
       {
         // The table is emptied before matching, so it holds only the current run's product-to-ERP
         // links. If the fetch returns nothing, the table stays empty.
