@@ -106,8 +106,8 @@ namespace blLib
                     InvP.date_from = date_from;
                 }
 
-                JsonSerializer GL = new JsonSerializer();
-                String parms = GL.Serialize(InvP);
+                JsonSerializer serializer = new JsonSerializer();
+                String parms = serializer.Serialize(InvP);
                 RestClient client = new RestClient(BaseLinkerAPI.server);
                 RestRequest request = new RestRequest();
 
@@ -331,8 +331,8 @@ namespace blLib
             saveInvoice.Parameters.Add(p34);
 
             // Items are stored as a single JSON text column rather than in child rows.
-            JsonSerializer GL = new JsonSerializer();
-            String items = GL.Serialize(row.items);
+            JsonSerializer serializer = new JsonSerializer();
+            String items = serializer.Serialize(row.items);
             SqlParameter p35 = new SqlParameter("@items", items);
             saveInvoice.Parameters.Add(p35);
 

@@ -51,8 +51,8 @@ namespace blLib
                 Opr.order_id = orderId;
 
 
-                JsonSerializer Js = new JsonSerializer();
-                string js = Js.Serialize(Opr);
+                JsonSerializer serializer = new JsonSerializer();
+                string parms = serializer.Serialize(Opr);
 
 
                 RestClient client = new RestClient(BaseLinkerAPI.server);
@@ -74,7 +74,7 @@ namespace blLib
                 }
 
                 req.AddParameter("method", method);
-                req.AddParameter("parameters", js);
+                req.AddParameter("parameters", parms);
 
                 IRestResponse<OrderStatusData> Resp = client.Post<OrderStatusData>(req);
                 // Any failure, including a null Resp.Data from an unreadable reply, ends in the
@@ -176,8 +176,8 @@ namespace blLib
                 Opr.name = name;
 
 
-                JsonSerializer Js = new JsonSerializer();
-                string js = Js.Serialize(Opr);
+                JsonSerializer serializer = new JsonSerializer();
+                string parms = serializer.Serialize(Opr);
 
 
                 RestClient client = new RestClient(BaseLinkerAPI.server);
@@ -195,7 +195,7 @@ namespace blLib
 
 
                 req.AddParameter("method", method);
-                req.AddParameter("parameters", js);
+                req.AddParameter("parameters", parms);
 
                 IRestResponse<OrderStatusData> Resp = client.Post<OrderStatusData>(req);
                 if (Resp.Data.status == "SUCCESS")
@@ -241,8 +241,8 @@ namespace blLib
                     Op.date_confirmed_from = last_confirmed + 1;
                 }
 
-                JsonSerializer Js = new JsonSerializer();
-                string js = Js.Serialize(Op);
+                JsonSerializer serializer = new JsonSerializer();
+                string parms = serializer.Serialize(Op);
 
 
                 RestClient client = new RestClient(BaseLinkerAPI.server);
@@ -260,7 +260,7 @@ namespace blLib
                     req.AddParameter("token", BaseLinkerAPI.token2);
                 }
                 req.AddParameter("method", method);
-                req.AddParameter("parameters", js);
+                req.AddParameter("parameters", parms);
 
 
                 IRestResponse<OrdersData> Resp = client.Post<OrdersData>(req);

@@ -25,8 +25,8 @@ namespace blLib
 
             OrderPackagesParms OrderP = new OrderPackagesParms();
             OrderP.order_id = order_id;
-            JsonSerializer GL = new JsonSerializer();
-            String parms = GL.Serialize(OrderP);
+            JsonSerializer serializer = new JsonSerializer();
+            String parms = serializer.Serialize(OrderP);
 
             RestClient client = new RestClient(BaseLinkerAPI.server);
             RestRequest request = new RestRequest();
@@ -135,8 +135,8 @@ namespace blLib
             LabelParms OrderP = new LabelParms();
             OrderP.courier_code = courier_code;
             OrderP.package_id = package_id;
-            JsonSerializer GL = new JsonSerializer();
-            String parms = GL.Serialize(OrderP);
+            JsonSerializer serializer = new JsonSerializer();
+            String parms = serializer.Serialize(OrderP);
 
             RestClient client = new RestClient(BaseLinkerAPI.server);
             RestRequest request = new RestRequest();
