@@ -125,18 +125,18 @@ namespace blLib
         /// Returns the saved file path, or "" when the service fails, the path resolves outside the
         /// order folder, or the base64 cannot be written. Clears PackagesList as a side effect.
         /// </summary>
-        public String GetLabel(String courier_code, int package_id, int orderId, String code2)
+        public String GetLabel(String courier_code, int package_id, int orderId, String courier_other_name)
         {
             String retvalue = "";
 
             String method = "getLabel";
             PackagesList = new List<PackageRow>();
 
-            LabelParms OrderP = new LabelParms();
-            OrderP.courier_code = courier_code;
-            OrderP.package_id = package_id;
+            LabelParms LabelP = new LabelParms();
+            LabelP.courier_code = courier_code;
+            LabelP.package_id = package_id;
             JsonSerializer serializer = new JsonSerializer();
-            String parms = serializer.Serialize(OrderP);
+            String parms = serializer.Serialize(LabelP);
 
             RestClient client = new RestClient(BaseLinkerAPI.server);
             RestRequest request = new RestRequest();
@@ -153,14 +153,14 @@ namespace blLib
                     Directory.CreateDirectory(BaseLinkerAPI.DownloadPaths + @"\BL\" + orderId);
                 }
 
-                String c2 = courier_code;
+                String courier = courier_code;
                 // courier_other_name takes precedence in the file name when set. For example,
                 // courier "dpd" and package 42 with extension pdf gives
                 // ...\BL\<orderId>\dpd_42.pdf.
-                if (!String.IsNullOrEmpty(code2)) c2 = code2;
+                if (!String.IsNullOrEmpty(courier_other_name)) courier = courier_other_name;
 
                 String orderFolder = BaseLinkerAPI.DownloadPaths + @"\BL\" + orderId;
-                retvalue = orderFolder + @"\" + c2 + "_" + package_id + "." + response.Data.extension;
+                retvalue = orderFolder + @"\" + courier + "_" + package_id + "." + response.Data.extension;
                 // The courier code and extension come from outside, so the resolved path is
                 // checked against the order folder before anything is written.
                 if (!isInsideFolder(orderFolder, retvalue) || !saveBase64Tofile(response.Data.label, retvalue))
