@@ -56,7 +56,7 @@ namespace blLib
       request.AddParameter("token", BaseLinkerAPI.token);
       request.AddParameter("method", methodName);
       request.AddParameter("parameters", "{}");
-      var response = client.Post<GetgetInventoriesResp>(request);
+      var response = client.Post<InventoriesData>(request);
       if (response.Data != null && response.Data.status == "SUCCESS" && response.Data.warehouses != null && response.Data.warehouses.Count > 0)
       {
         Warehouses.AddRange(response.Data.warehouses);
@@ -254,7 +254,7 @@ namespace blLib
     public List<Product> products { get; set; }
   }
 
-  public class GetgetInventoriesResp
+  public class InventoriesData
   {
     public String status { get; set; }
     public List<Warehouse> warehouses { get; set; }
